@@ -268,7 +268,8 @@ public class Program
                 }
             }
 
-            // sort the files by date
+            // sort the files by date, and their sizes with them
+            Array.Sort((DateTime[])Dates.Clone(), Sizes);
             Array.Sort(Dates, files);
 	}
 
@@ -379,10 +380,10 @@ public class Program
 	    // free-space target behaves the same way as in a real run.
 	    if (btest && bDeleteInv) {
 		    Console.WriteLine(" would have deleted invalid file {0}", files[i].FullName, i);
+            success++;
             deletedbytes += Sizes[i];
 	    } else if (bDeleteInv ) {
 	        nErr = FileDelete(files[i], " delete invalid file", ref nErr);
-	        success++;
         } else {
             Console.WriteLine("ignored invalid file {0} ", files[i].FullName, i);
         }
@@ -654,7 +655,7 @@ public class Program
                         args[argc] = "";
                     }
                 }
-                else if (args[argc].StartsWith("/delinv"))
+                else if (args[argc].StartsWith("/delinv") || args[argc].StartsWith("/deleteinv"))
                 {
                     bDeleteInv = true;
                     args[argc] = "";
