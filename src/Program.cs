@@ -341,9 +341,8 @@ public class Program
 	    {
 		    Console.WriteLine("Unable to get DiskSize for {0}", disk);
             Console.WriteLine(e.Message);
-		    // On failure 0 is returned, so the caller treats the whole /FreeDisk value as the
-		    // number of bytes to delete.
-		    DiskSize = 0;
+		    // On failure -1 is returned, which no disk can have, and the caller deletes nothing.
+		    DiskSize = -1;
 	    }
         if (DiskSize > 0)
 	        Console.WriteLine("Logical Disk FreeSpace = {0}", GetBytes(DiskSize));
@@ -397,7 +396,7 @@ public class Program
 	//
 	// counts backwards from last file until threshhold reached
 	//
-	private static int SkipFilesToKeep(long keepnumber, DateTime Birthday)
+	private static int SkipFilesToKeep(long keepnumber, DateTime Birthday, ref int nErr)
 	{
 	    int i;
 
@@ -409,7 +408,9 @@ public class Program
             // only.
             if (!FileIsValid(Sizes[i])) // Threshholdning: small files are deleted as well like oldest ones
             { // skip if invalid = ignore or handle invalid
-                HandleInvalidFile(i);
+                if (0 != HandleInvalidFile(i)) {
+                    nErr = 3;
+                }
             }
             else
             {
@@ -460,7 +461,11 @@ public class Program
         {  // should we keep free space ?
             // A negative result means the free-space target is already met. Zero here or a missing
             // /FreeDisk both lead to the branch that deletes without a byte limit.
-            BytesToRemove = nfreeDisk - GetCurrentFreeSpace(disk);
+            long freeSpace = GetCurrentFreeSpace(disk);
+            if (0 > freeSpace) {
+                return 2;
+            }
+            BytesToRemove = nfreeDisk - freeSpace;
         }
         if (0 > BytesToRemove)
         {
@@ -495,7 +500,7 @@ public class Program
 
 
                 // count backwards from last file until threshhold reached
-                int lastfiletokeep = SkipFilesToKeep(keepnumber, Birthday);
+                int lastfiletokeep = SkipFilesToKeep(keepnumber, Birthday, ref nErr);
 
                 // delete the older ones:
                 for (int curfile = 0; (curfile <= lastfiletokeep) && ((0 == BytesToRemove) || (deletedbytes < BytesToRemove) ); curfile ++)
@@ -537,8 +542,8 @@ public class Program
 	    	Console.WriteLine("{1} {0}", GetBytes(deletedbytes), (btest)? "would have deleted" : "deleted");
         }
 
-        // The exit code is 0 on success, 3 if any delete failed, and 5 if the directory is
-        // missing.
+        // The exit code is 0 on success, 2 if the free space cannot be read, 3 if any delete
+        // failed, and 5 if the directory is missing.
         return nErr;
     }
 
@@ -585,6 +590,7 @@ public class Program
 	                int pos = args[argc].LastIndexOf(":");
 	                if (pos <= 0) {
 	                    Console.WriteLine("Please provide a valid number of files to keep, e.g. \"/keep:3\".  \"{0}\" is not valid", args[argc]);
+	                    nErr = 2;
 	                } else {
                         try {
                             // The keep count goes through the byte parser, so "/keep:2k" means
@@ -603,6 +609,7 @@ public class Program
 	                int pos = args[argc].LastIndexOf(":");
 	                if (pos <= 0) {
 	                    Console.WriteLine("Please provide a valid age e.g. \"/Age:3W\".  \"{0}\" is not valid", args[argc]);
+	                    nErr = 2;
 	                } else {
                         try {
                             Birthday= GetBirthday(args[argc].Substring(pos+1));
@@ -619,6 +626,7 @@ public class Program
 	                int pos = args[argc].LastIndexOf(":");
 	                if (pos <= 0) {
 	                    Console.WriteLine("Please provide a valid free disk size to reach, e.g. \"/freeDisk:3GB\".  \"{0}\" is not valid", args[argc]);
+	                    nErr = 2;
 	                } else {
                         try {
                             nfreeDisk = GetByteNumber(args[argc].Substring(pos+1));
@@ -643,6 +651,7 @@ public class Program
 	                    int pos = args[argc].LastIndexOf(":");
 	                    if (pos <= 0) {
 	                        Console.WriteLine("Please provide a valid minimum size in bytes, e.g. \"/keep:3\".  \"{0}\" is not valid", args[argc]);
+	                        nErr = 2;
 	                    } else {
                             try {
                                 nSize = GetByteNumber(args[argc].Substring(pos+1));
@@ -712,8 +721,9 @@ public class Program
             // Check for values
             if (sFile=="")
             {
-                // An empty fileset only prints this message; nErr stays 0 and the run continues.
+                // An empty fileset is a usage error, so nothing is run.
                 Console.WriteLine("Please supply a fileset to delete");
+                nErr = 1;
             } else {
                 Console.WriteLine("   Files:{0}", sFile);
             }

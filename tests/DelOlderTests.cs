@@ -47,6 +47,8 @@ public class DelOlderTests : IDisposable
     [InlineData(1, "Usage:", "*.bak")]
     [InlineData(1, "Unknown Option: /?", "*.bak", "/?")]
     [InlineData(2, "\"abc\" is not valid", "*.bak", "/keep:abc")]
+    [InlineData(2, "\"/keep\" is not valid", "*.bak", "/keep")]
+    [InlineData(2, "\"/age\" is not valid", "*.bak", "/age")]
     [InlineData(2, "either /size or /percentageOfMax", "*.bak", "/size:1kb", "/percent:50")]
     [InlineData(2, "either /size or /percentageOfMax", "*.bak", "/percent:50", "/size:1kb")]
     [InlineData(5, "does not exist", ".\\nodir\\*.bak", "/keep:1")]
